@@ -72,7 +72,8 @@ public static class Updater
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             // Our own version in the cache-buster: a proxy in front of the site may cache
             // version.json for a while.
-            var json = await Http.GetStringAsync(VersionUrl + "?v=" + CurrentText, cts.Token)
+            var url = Environment.GetEnvironmentVariable("LAUNCHER_UPDATE_URL") is { Length: > 0 } u ? u : VersionUrl;
+            var json = await Http.GetStringAsync(url + "?v=" + CurrentText, cts.Token)
                                  .ConfigureAwait(false);
             var info = JsonSerializer.Deserialize<UpdateInfo>(json);
             if (info is null || !Version.TryParse(info.Version, out var remote)) return null;
