@@ -167,15 +167,16 @@ public partial class MainWindow : Window
 
     // ---- key bindings --------------------------------------------------------
 
+    private void ShowKey(string key, string def) => _keyButtons[key].Content = _game.Get(KeySection + key, def);
+
     private void ShowKeys()
     {
-        foreach (var (key, _, def) in Keybind.All)
-            _keyButtons[key].Content = _game.Get(KeySection + key, def);
+        foreach (var (key, _, def) in Keybind.All) ShowKey(key, def);
     }
 
     private void OnBindClick(object sender, RoutedEventArgs e)
     {
-        if (_waiting is { } old) _keyButtons[old.key].Content = _game.Get(KeySection + old.key, old.def);
+        if (_waiting is { } old) ShowKey(old.key, old.def);
         var button = (Button)sender;
         _waiting = ((string, string))button.Tag;
         button.Content = L.T("press a key…");
@@ -198,8 +199,9 @@ public partial class MainWindow : Window
         }
         _waiting = null;
         KeyHint.Text = "";
-        if (name != null) StoreKeys(new[] { (bind.key, name) });
-        _keyButtons[bind.key].Content = name ?? _game.Get(KeySection + bind.key, bind.def);
+        if (name is null) { ShowKey(bind.key, bind.def); return; }
+        StoreKeys(new[] { (bind.key, name) });
+        _keyButtons[bind.key].Content = name;
     }
 
     private void OnResetKeys(object sender, RoutedEventArgs e)
