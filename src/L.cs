@@ -2,6 +2,7 @@ namespace NfsmwLauncher;
 
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 
 /// <summary>
 /// Launcher localisation. The sticky choice is launcher.json → Language.
@@ -64,10 +65,10 @@ public static class L
         if (Lang == "en") return;
         switch (root)
         {
-            // A TextBlock with several inlines (runs, line breaks, hyperlinks) is left alone,
-            // because assigning Text would replace all of them with one plain run. Empty text is
-            // skipped, as it has no table entry.
-            case TextBlock tb when !string.IsNullOrEmpty(tb.Text) && tb.Inlines.Count <= 1:
+            // Only a TextBlock whose text is one plain run is translated. Several inlines, or a
+            // single hyperlink or other formatted element, are left alone, because assigning Text
+            // would replace them with one plain run. Empty text is skipped, as it has no table entry.
+            case TextBlock tb when !string.IsNullOrEmpty(tb.Text) && tb.Inlines.Count <= 1 && tb.Inlines.FirstInline is Run:
                 tb.Text = T(tb.Text);
                 break;
             // Only string content is translated. Content that is itself an element is not text

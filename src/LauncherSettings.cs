@@ -72,11 +72,13 @@ public sealed class LauncherSettings
         }
         catch { /* a broken launcher.json just means defaults */ }
         // Deserializing runs the AccountTokenSealed setter. A token that cannot be unsealed
-        // (another user or machine) leaves AccountToken empty and falls through to the migration.
+        // (another user or machine) leaves AccountToken empty.
         // A missing file, a parse error or a JSON null all end here with defaults.
+        var fresh = loaded is null;
         loaded ??= new LauncherSettings();
-        // Adopt the token an earlier launcher version left in LocalAppData.
-        if (loaded.AccountToken.Length == 0)
+        // Adopt the token an earlier launcher version left in LocalAppData, only while no
+        // launcher.json loads: once one is saved, a sign-out or "remember me" off stays the user's choice.
+        if (fresh)
             loaded.MigrateOldLauncherLogin();
         return loaded;
     }
@@ -103,8 +105,8 @@ public sealed class LauncherSettings
     // the files there are left untouched.
     private void MigrateOldLauncherLogin()
     {
-        // This runs on every Load that finds no token and writes nothing itself. An adopted token
-        // reaches launcher.json only with the next Save, and only with RememberMe on.
+        // This runs on every Load that loads no launcher.json and writes nothing itself. An adopted
+        // token reaches launcher.json only with the next Save, and only with RememberMe on.
         try
         {
             var data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SpeedBreaker");
