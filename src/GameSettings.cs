@@ -189,12 +189,12 @@ internal static class Toml
             if (!additions.TryGetValue(sec, out var list)) additions[sec] = list = new List<string>();
             list.Add(kv.Key[(dot + 1)..] + " = " + kv.Value);
         }
-        var newSections = new Dictionary<int, List<string>>();   // insertion index -> lines
+        var insertions = new Dictionary<int, List<string>>();   // insertion index -> lines
         var newSecEnd = new List<string>();
         foreach (var kv in additions)
         {
             if (lastLine.TryGetValue(kv.Key, out var idx))
-                newSections[idx] = kv.Value;                      // keys belong right after that section's last line
+                insertions[idx] = kv.Value;                      // keys belong right after that section's last line
             else
             {
                 // Sections not yet in the file go at its end, each after a blank line.
@@ -204,8 +204,8 @@ internal static class Toml
             }
         }
         // Inserting from the highest index down keeps the lower recorded indices valid.
-        foreach (var idx in newSections.Keys.OrderByDescending(k => k))
-            lines.InsertRange(idx + 1, newSections[idx]);
+        foreach (var idx in insertions.Keys.OrderByDescending(k => k))
+            lines.InsertRange(idx + 1, insertions[idx]);
         lines.AddRange(newSecEnd);
 
         var dir = Path.GetDirectoryName(path);
@@ -229,14 +229,14 @@ public static class Keybind
         // These ranges rely on WPF's Key values being contiguous: Key.C -> "c", NumPad3 ->
         // "keypad_3", F5 -> "f5". F1 lies outside the F range and has no case below, so it maps to
         // null.
-        if ((int)k >= (int)System.Windows.Input.Key.A && (int)k <= (int)System.Windows.Input.Key.Z)
-            return ((char)('a' + ((int)k - (int)System.Windows.Input.Key.A))).ToString();
-        if ((int)k >= (int)System.Windows.Input.Key.D0 && (int)k <= (int)System.Windows.Input.Key.D9)
-            return ((char)('0' + ((int)k - (int)System.Windows.Input.Key.D0))).ToString();
-        if ((int)k >= (int)System.Windows.Input.Key.NumPad0 && (int)k <= (int)System.Windows.Input.Key.NumPad9)
-            return "keypad_" + ((int)k - (int)System.Windows.Input.Key.NumPad0);
-        if ((int)k >= (int)System.Windows.Input.Key.F2 && (int)k <= (int)System.Windows.Input.Key.F12)
-            return "f" + (2 + ((int)k - (int)System.Windows.Input.Key.F2));
+        if (k >= System.Windows.Input.Key.A && k <= System.Windows.Input.Key.Z)
+            return ((char)('a' + (k - System.Windows.Input.Key.A))).ToString();
+        if (k >= System.Windows.Input.Key.D0 && k <= System.Windows.Input.Key.D9)
+            return ((char)('0' + (k - System.Windows.Input.Key.D0))).ToString();
+        if (k >= System.Windows.Input.Key.NumPad0 && k <= System.Windows.Input.Key.NumPad9)
+            return "keypad_" + (k - System.Windows.Input.Key.NumPad0);
+        if (k >= System.Windows.Input.Key.F2 && k <= System.Windows.Input.Key.F12)
+            return "f" + (2 + (k - System.Windows.Input.Key.F2));
         // null means the key has no game name.
         return k switch
         {
