@@ -141,9 +141,8 @@ public sealed class LauncherSettings
             if (!File.Exists(portable)) File.WriteAllText(portable, "");
         }
         catch { }
-        var exe = GameExe;
         // psi.Environment is only applied when UseShellExecute is false.
-        var psi = new ProcessStartInfo(exe)
+        var psi = new ProcessStartInfo(GameExe)
         {
             WorkingDirectory = Dir,
             UseShellExecute = false,
